@@ -378,12 +378,9 @@ namespace TypeSelection
 			if(e.NewValue == CheckState.Unchecked)
 				setOk = UnSet(((FileTypeInfo)FileTypeList.Items[e.Index]).FileType);
 			
+			// The list applies e.NewValue once the handler returns, so a failed write keeps the old check.
 			if(!setOk)
-			{	/* blocks the event handling so it doesn't click recursively */
-				FileTypeList.ItemCheck -= new ItemCheckEventHandler(FileTypeList_ItemCheck);
-				FileTypeList.SetItemCheckState(e.Index, e.CurrentValue);
-				FileTypeList.ItemCheck += new ItemCheckEventHandler(FileTypeList_ItemCheck);
-			}
+				e.NewValue = e.CurrentValue;
 		}
 
 		private void HelpLink_LinkClicked(object sender, System.Windows.Forms.LinkLabelLinkClickedEventArgs e)
