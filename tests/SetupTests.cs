@@ -8,8 +8,7 @@ using Microsoft.Win32;
 using TypeSelection;
 using Xunit;
 
-// The setup program's jobs, through its own MainForm as its Main joins it, on the tests' registry
-// (tests.runsettings points MONO_REGISTRY_PATH at a temporary folder).
+// The setup program's jobs, through its own MainForm as its Main joins it, on the tests' registry.
 public class SetupTests
 {
 	const BindingFlags Members = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
@@ -18,28 +17,23 @@ public class SetupTests
 
 	public SetupTests()
 	{
-		Assert.StartsWith("/tmp/GdsFileRevisionHistoryTests/", Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH"));
-		foreach (string key in Registry.ClassesRoot.GetSubKeyNames())
-			Registry.ClassesRoot.DeleteSubKeyTree(key);
-		Registry.LocalMachine.DeleteSubKeyTree(Resource.GdsRevisionHistoryLink, false);
+		TestRegistry.Clear();
 		Type(".txt", "txtfile", null);
 		Type(".htm", "htmlfile", "text/html");
 		Type(".html", "htmlfile", "text/html");
 		Registry.ClassesRoot.CreateSubKey("htmlfile").Close();
-		Registry.ClassesRoot.CreateSubKey(@"txtfile\" + Verb + @"\command").SetValue(null, "old %L");
+		TestRegistry.Write(Registry.ClassesRoot, @"txtfile\" + Verb + @"\command", null, "old %L");
 	}
 
 	static void Type(string extension, string fileType, string contentType)
 	{
-		RegistryKey key = Registry.ClassesRoot.CreateSubKey(extension);
-		key.SetValue(null, fileType);
-		if (contentType != null) key.SetValue("Content Type", contentType);
-		key.Close();
+		TestRegistry.Write(Registry.ClassesRoot, extension, null, fileType);
+		if (contentType != null) TestRegistry.Write(Registry.ClassesRoot, extension, "Content Type", contentType);
 	}
 
 	static void SetApplicationDir(string dir)
 	{
-		Registry.LocalMachine.CreateSubKey(Resource.GdsRevisionHistoryLink).SetValue("ApplicationDir", dir);
+		TestRegistry.Write(Registry.LocalMachine, Resource.GdsRevisionHistoryLink, "ApplicationDir", dir);
 	}
 
 	static bool CheckInstallation()
@@ -110,7 +104,7 @@ public class SetupTests
 	[Fact]
 	public void ClearRegistryOnTheCommandLineRemovesTheVerbFromAllWithoutAWindow()
 	{
-		Registry.ClassesRoot.CreateSubKey(@"htmlfile\" + Verb + @"\command").SetValue(null, "old %L");
+		TestRegistry.Write(Registry.ClassesRoot, @"htmlfile\" + Verb + @"\command", null, "old %L");
 		Process setup = Process.Start(new ProcessStartInfo("mono", "\"" + InstallDir + "GDSFileRevisionHistorySetup.exe\" clear registry") { UseShellExecute = false });
 		Assert.True(setup.WaitForExit(60000), "the setup program stayed open");
 		Assert.Null(Registry.ClassesRoot.OpenSubKey(@"txtfile\" + Verb));

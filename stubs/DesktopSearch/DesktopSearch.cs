@@ -33,7 +33,9 @@ namespace DesktopSearch
 			folder = Path.GetFullPath(rest[0]);
 			server = "http://127.0.0.1:" + (rest.Length > 1 ? int.Parse(rest[1]) : 4664);
 			string searchUrl = server + "/search&s=" + Guid.NewGuid().ToString("N").Substring(0, 12) + "?q=";
-			Registry.CurrentUser.CreateSubKey(@"Software\Google\Google Desktop\API").SetValue("search_url", searchUrl);
+			RegistryKey api = Registry.CurrentUser.CreateSubKey(@"Software\Google\Google Desktop\API");
+			api.SetValue("search_url", searchUrl);
+			api.Close();
 			Update();
 
 			HttpListener listener = new HttpListener();
