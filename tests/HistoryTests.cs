@@ -135,12 +135,11 @@ public class HistoryTests : IDisposable
 			Assert.Equal("two", client.DownloadString("http://127.0.0.1:" + port + "/cache?id=0&v=1"));
 
 			history = Mono(Root + "bin/Gds File Revision History/GDSFileRevisionHistory.exe", TestRegistry.Folder + file);
-			for (int i = 0; i < 600; i++, Thread.Sleep(100))
-			{
-				string log = File.Exists(LogFile) ? File.ReadAllText(LogFile) : "";
-				if (done(log)) return log;
-			}
-			throw new TimeoutException(File.Exists(LogFile) ? File.ReadAllText(LogFile) : "no log");
+			string log = "";
+			for (int i = 0; i < 600 && !done(log); i++, Thread.Sleep(100))
+				log = File.Exists(LogFile) ? File.ReadAllText(LogFile) : "";
+			if (!done(log)) throw new TimeoutException(log);
+			return log;
 		}
 		finally
 		{
