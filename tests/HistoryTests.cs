@@ -205,18 +205,29 @@ public class HistoryTests : IDisposable
 		GDSFileRevision.FileRevision[] revisions = Revisions(Document);
 		Assert.Equal(new[] { "day 0", "day 1" }, Dates(revisions));
 		Assert.Equal(new[] { server + "/cache?v=0", localhost + "/cache?v=1" }, Array.ConvertAll(revisions, r => r.Link));
+
+		// The revision tables inside one outer table, with no table after them.
+		answer = url => url.StartsWith("/search") ? Found(Document) : "<html><b>" + Document + "</b><table><tr><td>"
+			+ "<table><tr><td><a href='" + server + "/cache?v=0'>day 0</a></td></tr></table>"
+			+ "<table><tr><td><a href='" + server + "/cache?v=1'>day 1</a></td></tr></table>"
+			+ "</td></tr></table></html>";
+		Assert.Equal(new[] { "day 0", "day 1" }, Dates(Revisions(Document)));
 	}
 
 	[Fact]
 	public void ReadsTheOlderLayout()
 	{
+		string end = Footer;
 		answer = url => url.StartsWith("/search") ? Found(Document) : "<html><b>" + Document + "</b><table>"
 			+ "<tr><td><a href='" + server + "/cache?v=0'>notes</a></td><td><nobr>day 0</nobr></td></tr>"
 			+ "<tr><td><a href='" + server + "/cache?v=1'>notes</a></td><td><nobr>day 1</nobr></td></tr>"
-			+ "</table>" + Footer;
+			+ "</table>" + end;
 		GDSFileRevision.FileRevision[] revisions = Revisions(Document);
 		Assert.Equal(new[] { "day 0", "day 1" }, Dates(revisions));
 		Assert.Equal(server + "/cache?v=1", revisions[1].Link);
+
+		end = "</html>";	// no row after the revisions' table
+		Assert.Equal(new[] { "day 0", "day 1" }, Dates(Revisions(Document)));
 	}
 
 	[Fact]

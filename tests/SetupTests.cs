@@ -91,7 +91,7 @@ public class SetupTests
 		CheckedListBox list = FileTypeList(new MainForm());
 
 		list.SetItemChecked(IndexOf(list, "htmlfile"), true);
-		Assert.Equal(InstallDir + "GDSFileRevisionHistory.exe %L", Registry.ClassesRoot.OpenSubKey(@"htmlfile\" + Verb + @"\command").GetValue(null));
+		Assert.Equal("\"" + InstallDir + "GDSFileRevisionHistory.exe\" %L", Registry.ClassesRoot.OpenSubKey(@"htmlfile\" + Verb + @"\command").GetValue(null));
 		list.SetItemChecked(IndexOf(list, "txtfile"), false);
 		Assert.Null(Registry.ClassesRoot.OpenSubKey(@"txtfile\" + Verb));
 

@@ -19,6 +19,7 @@ namespace GDSFileRevisionHistory
 			if (RegSearchURL != null)
 			{
 				m_gdsServer = (string) RegSearchURL.GetValue(GoogleRegValue);
+				RegSearchURL.Close();
 			}
 		}
 
@@ -183,7 +184,7 @@ namespace GDSFileRevisionHistory
 			int tableNext = page.IndexOf("</table>",tableEnd);
 			if (tableNext < 0) return;
 
-			while (tableEnd < tableNext)
+			while ((tableEnd > 0) && (tableEnd < tableNext))
 			{
 				int posLink = page.IndexOf("<a href='",tableEnd);
 				if (posLink < 0) return;
@@ -240,6 +241,7 @@ namespace GDSFileRevisionHistory
 						revisions.Add(fr);
 						Log.LogInfoM("Revision Found date =" + date + " link =" + link);
 						rowStart = page.IndexOf("<tr>",rowEnd);
+						if (rowStart < 0) return;
 						rowEnd = page.IndexOf("</tr>",rowStart);
 					}
 				}
@@ -353,6 +355,10 @@ namespace GDSFileRevisionHistory
 				if (c == '+') s = "%2B";
 				if (c == '<') s = "%3C";
 				if (c == '>') s = "%3E";
+				if (c == '&') s = "%26";
+				if (c == '#') s = "%23";
+				if (c == '%') s = "%25";
+				if (c == '?') s = "%3F";
 				parsedFile += s;
 			}
 			return parsedFile;

@@ -88,14 +88,14 @@ namespace GDSFileRevisionHistory
 		private static string GetString(string resName,string resDefault)
 		{
 			string retVal = resDefault;
-			// Opened writable, so this lookup can fail with an exception where a read-only open
-			// would not; a missing key just yields the default.
-			RegistryKey regKey = Registry.LocalMachine.OpenSubKey(RegRoot,true);
+			// A missing key just yields the default.
+			RegistryKey regKey = Registry.LocalMachine.OpenSubKey(RegRoot);
 			if (regKey != null)
 			{
 				// The cast assumes string values; a DWORD stored under one of these names throws
 				// here.
 				string tmp = (string)regKey.GetValue(resName);
+				regKey.Close();
 				if (tmp != null) retVal = tmp;
 			}
 			return retVal;
@@ -118,6 +118,7 @@ namespace GDSFileRevisionHistory
 			if (gdsRegKey != null)
 			{
 				val = (string) gdsRegKey.GetValue(name,"Not Found!");
+				gdsRegKey.Close();
 			}
 			return val;
 		}

@@ -310,8 +310,9 @@ namespace TypeSelection
 					RegistryKey cmdOp = command.OpenSubKey("command", true);
 					if(cmdOp == null)
 						cmdOp = command.CreateSubKey("command");
-					// %L makes Explorer pass the selected file's long path to the executable.
-					string cmdLine = m_fileRevisionHistoryEx + " %L";
+					// %L makes Explorer pass the selected file's long path to the executable, whose
+					// path is quoted: the history program reads the file after the closing quote.
+					string cmdLine = "\"" + m_fileRevisionHistoryEx + "\" %L";
 					cmdOp.SetValue(null, cmdLine);
 					cmdOp.Close();
 					command.Close();

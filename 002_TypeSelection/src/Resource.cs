@@ -47,13 +47,13 @@ namespace TypeSelection
 		private static string GetString(string resName, string resDefault)
 		{
 			string result       = resDefault;
-			// Opens the key for writing even though it only reads, which needs write access to
-			// HKEY_LOCAL_MACHINE; on failure the default is used only if the call returns null.
-			RegistryKey me		= Registry.LocalMachine.OpenSubKey(RegRoot, true);
+			// Opened for reading only; the default is used when the key or the value is missing.
+			RegistryKey me		= Registry.LocalMachine.OpenSubKey(RegRoot);
 			if(me != null)
 			{
 				// A non-string value at this name makes the cast throw.
 				string val      = (string)me.GetValue(resName); 
+				me.Close();
 				if(val != null)
 					result      = val;
 			}
@@ -66,7 +66,10 @@ namespace TypeSelection
 			if(me == null)
 				me = Registry.LocalMachine.CreateSubKey(RegRoot);
 			if(me != null)
+			{
 				me.SetValue(resName, resValue);
+				me.Close();
+			}
 		}
 
 		#endregion
