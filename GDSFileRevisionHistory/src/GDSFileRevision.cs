@@ -33,8 +33,7 @@ namespace GDSFileRevisionHistory
 			// Setting the file runs all queries synchronously; callers read Revisions afterwards.
 			set
 			{
-				m_file = value;
-				m_file = m_file.Trim();
+				m_file = value.Trim();
 				Update();
 			}
 			get{return m_file;}
@@ -55,29 +54,29 @@ namespace GDSFileRevisionHistory
 
 			Log.LogInfoH("FileName =" + m_file);
 			m_revisions = null;
-			// dirty is the name without extension, used only as a last, looser search.
-			string dirty = ParseFilename(Path.GetFileNameWithoutExtension(m_file));
+			// The name without extension is used only as a last, looser search.
+			string baseName = ParseFilename(Path.GetFileNameWithoutExtension(m_file));
 			string file = ParseFilename(Path.GetFileName(m_file));
-			// Quoted name first, then unquoted, then flags 544 variants; the first four run only
-			// while Retry is on, the two name-only queries always.
+			// Quoted name first, then unquoted, then flags 544 variants; the quoted name with flags
+			// 512 and the two name-only queries always run, the other three only while Retry is on.
 			string query1 = m_gdsServer + "%22" + file + "%22&flags=512&num=" + Resource.NumEntry.ToString();
-			string query3 = m_gdsServer + file + "&flags=512&num=" + Resource.NumEntry.ToString();
-			string query2 = m_gdsServer + "%22" + file + "%22&flags=544&num=" + Resource.NumEntry.ToString();
+			string query2 = m_gdsServer + file + "&flags=512&num=" + Resource.NumEntry.ToString();
+			string query3 = m_gdsServer + "%22" + file + "%22&flags=544&num=" + Resource.NumEntry.ToString();
 			string query4 = m_gdsServer + file + "&flags=544&num=" + Resource.NumEntry.ToString();
-			string qr5 = m_gdsServer + dirty  + "&flags=512&num=" + Resource.NumEntry.ToString();
-			string qr6 = m_gdsServer + dirty  + "&flags=544&num=" + Resource.NumEntry.ToString();
+			string query5 = m_gdsServer + baseName + "&flags=512&num=" + Resource.NumEntry.ToString();
+			string query6 = m_gdsServer + baseName + "&flags=544&num=" + Resource.NumEntry.ToString();
 
 			string linkHistory = GetHistoryLink(query1);
 			if (linkHistory == null && Resource.Retry)
-				linkHistory = GetHistoryLink(query3);
-			if (linkHistory == null && Resource.Retry)
 				linkHistory = GetHistoryLink(query2);
+			if (linkHistory == null && Resource.Retry)
+				linkHistory = GetHistoryLink(query3);
 			if (linkHistory == null && Resource.Retry)
 				linkHistory = GetHistoryLink(query4);
 			if (linkHistory == null)
-				linkHistory = GetHistoryLink(qr5);
+				linkHistory = GetHistoryLink(query5);
 			if (linkHistory == null)
-				linkHistory = GetHistoryLink(qr6);
+				linkHistory = GetHistoryLink(query6);
 
 			if (linkHistory != null)
 				m_revisions = GetRevisions(linkHistory);
@@ -137,7 +136,7 @@ namespace GDSFileRevisionHistory
 				link =  linkHistory + "&start=" + index.ToString();
 			}while((revisions.Count > 0) && (revisions.Count == index) && (revisions.Count <= maxRevisions));
 
-			return (FileRevision[]) ((FileRevision[])revisions.ToArray(typeof(FileRevision)));
+			return (FileRevision[])revisions.ToArray(typeof(FileRevision));
 		}
 		
 		//============================================
@@ -177,16 +176,16 @@ namespace GDSFileRevisionHistory
 			int pos = page.IndexOf(m_file);
 			int tableStart = page.IndexOf("<table",pos);
 			if(tableStart < 0) return;
-			// Searching from tableStart finds the same "<table" again, so tableEnd starts equal to
+			// Searching from tableStart finds the same "<table" again, so tablePos starts equal to
 			// tableStart.
-			int tableEnd = page.IndexOf("<table",tableStart);
+			int tablePos = page.IndexOf("<table",tableStart);
+			if (tablePos < 0) return;
+			int tableEnd = page.IndexOf("</table>",tablePos);
 			if (tableEnd < 0) return;
-			int tableNext = page.IndexOf("</table>",tableEnd);
-			if (tableNext < 0) return;
 
-			while ((tableEnd > 0) && (tableEnd < tableNext))
+			while ((tablePos > 0) && (tablePos < tableEnd))
 			{
-				int posLink = page.IndexOf("<a href='",tableEnd);
+				int posLink = page.IndexOf("<a href='",tablePos);
 				if (posLink < 0) return;
 				posLink = posLink + 9; 
 				int endPosLink = page.IndexOf("'",posLink);
@@ -202,8 +201,8 @@ namespace GDSFileRevisionHistory
 				string date = page.Substring(startDatePos,endDatePos-startDatePos);
 				FileRevision fr = new FileRevision(date,dateLink);
 				revisions.Add(fr);
-				tableEnd = page.IndexOf("<table",tableNext);
-				tableNext = page.IndexOf("</table>",tableNext+1);
+				tablePos = page.IndexOf("<table",tableEnd);
+				tableEnd = page.IndexOf("</table>",tableEnd+1);
 			}
 
 		}
@@ -324,8 +323,7 @@ namespace GDSFileRevisionHistory
 			get
 			{
 				int pos = m_gdsServer.IndexOf("search") - 1;
-				string gdsServer = m_gdsServer.Substring(0,pos);
-				return gdsServer;
+				return m_gdsServer.Substring(0,pos);
 			}
 		}
 		//============================================
@@ -335,9 +333,9 @@ namespace GDSFileRevisionHistory
 		{
 			get
 			{
-				string htp = GdsServer;
-				int pos = htp.LastIndexOf(":");
-				return "http://localhost" + htp.Substring(pos);
+				string server = GdsServer;
+				int pos = server.LastIndexOf(":");
+				return "http://localhost" + server.Substring(pos);
 			}
 		}
 		//============================================

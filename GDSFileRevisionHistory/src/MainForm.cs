@@ -157,7 +157,7 @@ namespace GDSFileRevisionHistory
 			this.MinimizeBox = false;
 			this.Name = "MainForm";
 			this.Text = "Revision History";
-			this.Load += new System.EventHandler(this.Form1_Load);
+			this.Load += new System.EventHandler(this.MainForm_Load);
 			this.ResumeLayout(false);
 
 		}
@@ -172,23 +172,23 @@ namespace GDSFileRevisionHistory
 			Application.Run(new MainForm());
 		}
 
-		private void Form1_Load(object sender, System.EventArgs e)
+		private void MainForm_Load(object sender, System.EventArgs e)
 		{
 			// Shown and repainted first so the wait picture is visible while the queries block the
 			// UI thread.
 			Show();
 			Refresh();
 
-			LogInfo();
+			LogFileTypes();
 			try 
 			{
-				// Splits on quotes, so index 2 is the first quoted argument after a quoted
-				// executable path; an unquoted command line throws and lands in the catch.
-				string cl = Environment.CommandLine.Split(@"""".ToCharArray())[2];
-				this.Text = Path.GetFileName(cl);
+				// Splits on quotes, so index 2 is the text after a quoted executable path; an
+				// unquoted command line throws and lands in the catch.
+				string file = Environment.CommandLine.Split(@"""".ToCharArray())[2];
+				this.Text = Path.GetFileName(file);
 
 				GDSFileRevision gdsRev = new GDSFileRevision();
-				gdsRev.File = cl;
+				gdsRev.File = file;
 				WaitPic.Visible = false;
 				// Null means no history link was found; an empty array means a link was found but
 				// no rows were parsed.
@@ -248,15 +248,15 @@ namespace GDSFileRevisionHistory
 				Process.Start(Resource.HelpLink);
 		}
 
-		private void LogInfo()
+		private void LogFileTypes()
 		{
 			// =================================
 			// Log extension to file type
 			// =================================
 			if (Resource.LogLevel > 0)
 			{
-				string[] lst = {".txt",".html",".htm",".csv",".xls",".doc",".ppt",".pps"};
-				foreach (string ext in lst)
+				string[] extensions = {".txt",".html",".htm",".csv",".xls",".doc",".ppt",".pps"};
+				foreach (string ext in extensions)
 				{
 					Log.LogInfoM("File Type bind to " + ext + " is [" + FileType(ext) + "]");
 				}
@@ -264,18 +264,17 @@ namespace GDSFileRevisionHistory
 		}
 
 		/// <summary>
-		/// Returns the registry class name bound to the extension, not a MIME type, and only for
-		/// logging.
+		/// Returns the registry class name bound to the extension, only for logging.
 		/// </summary>
 		private  string FileType(string extension)
 		{
-			string mimeType = "Key Not Defined";
+			string fileType = "Key Not Defined";
 			RegistryKey regKey = Registry.ClassesRoot.OpenSubKey(extension);
 			if (regKey != null)
 			{
-				mimeType = (string) regKey.GetValue("","Value Not Defined");
+				fileType = (string) regKey.GetValue("","Value Not Defined");
 			}
-			return mimeType;
+			return fileType;
 		}
 	}
 }

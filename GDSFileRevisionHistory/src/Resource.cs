@@ -94,9 +94,9 @@ namespace GDSFileRevisionHistory
 			{
 				// The cast assumes string values; a DWORD stored under one of these names throws
 				// here.
-				string tmp = (string)regKey.GetValue(resName);
+				string val = (string)regKey.GetValue(resName);
 				regKey.Close();
-				if (tmp != null) retVal = tmp;
+				if (val != null) retVal = val;
 			}
 			return retVal;
 		}
