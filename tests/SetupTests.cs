@@ -33,7 +33,7 @@ public class SetupTests
 
 	static void SetApplicationDir(string dir)
 	{
-		TestRegistry.Write(Registry.LocalMachine, Resource.GdsRevisionHistoryLink, "ApplicationDir", dir);
+		TestRegistry.Write(Registry.LocalMachine, Resource.GdsRevisionHistoryKey, "ApplicationDir", dir);
 	}
 
 	static bool CheckInstallation()

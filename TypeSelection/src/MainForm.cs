@@ -221,11 +221,11 @@ namespace TypeSelection
 				// type that owns the shell verbs.
 				if(key.StartsWith("."))
 				{
-					RegistryKey ftype    = root.OpenSubKey(key);
-					string pType         = (string)ftype.GetValue(null, null);
-					string cType         = (string)ftype.GetValue("Content Type", null);
+					RegistryKey extKey   = root.OpenSubKey(key);
+					string pType         = (string)extKey.GetValue(null, null);
+					string cType         = (string)extKey.GetValue("Content Type", null);
 					
-					ftype.Close();
+					extKey.Close();
 
 					if(pType != null)
 					{
@@ -255,25 +255,25 @@ namespace TypeSelection
 			bool result = false;
 			RegistryKey	classesRoot	= Registry.ClassesRoot;
 
-			RegistryKey ext = classesRoot.OpenSubKey(fType);
-			if(ext != null)
+			RegistryKey typeKey = classesRoot.OpenSubKey(fType);
+			if(typeKey != null)
 			{
-				RegistryKey shell = ext.OpenSubKey("shell");
+				RegistryKey shell = typeKey.OpenSubKey("shell");
 				if(shell != null)
 				{
-					RegistryKey command = shell.OpenSubKey(GdsRevisionEntry);
-					result = command != null;
+					RegistryKey verb = shell.OpenSubKey(GdsRevisionEntry);
+					result = verb != null;
 					if(result)
-						command.Close();
+						verb.Close();
 					shell.Close();
 				}
-				ext.Close();
+				typeKey.Close();
 			}	
 			return result;
 		}
 		private static bool CheckFileRevisionHistoryInstallation()
 		{
-			RegistryKey	key	        = Registry.LocalMachine.OpenSubKey(Resource.GdsRevisionHistoryLink);
+			RegistryKey	key	        = Registry.LocalMachine.OpenSubKey(Resource.GdsRevisionHistoryKey);
 			if(key == null)
 				return false;
 			string dir = (string)key.GetValue("ApplicationDir", null);
@@ -294,30 +294,30 @@ namespace TypeSelection
 			bool result = false;
 			RegistryKey	classesRoot	        = Registry.ClassesRoot;
 
-			RegistryKey ext = classesRoot.OpenSubKey(fType, true);
+			RegistryKey typeKey = classesRoot.OpenSubKey(fType, true);
 			try
 			{
-				if(ext != null)
+				if(typeKey != null)
 				{
-					RegistryKey shell = ext.OpenSubKey("shell", true);
+					RegistryKey shell = typeKey.OpenSubKey("shell", true);
 					if(shell == null)
-						shell = ext.CreateSubKey("shell");
+						shell = typeKey.CreateSubKey("shell");
 					// Each level is opened for writing or created, so a type with no "shell" key
 					// yet still gets the full shell\Gds Revisions\command path.
-					RegistryKey command = shell.OpenSubKey(GdsRevisionEntry ,true);
+					RegistryKey verb = shell.OpenSubKey(GdsRevisionEntry ,true);
+					if(verb == null)
+						verb = shell.CreateSubKey(GdsRevisionEntry);
+					RegistryKey command = verb.OpenSubKey("command", true);
 					if(command == null)
-						command = shell.CreateSubKey(GdsRevisionEntry);
-					RegistryKey cmdOp = command.OpenSubKey("command", true);
-					if(cmdOp == null)
-						cmdOp = command.CreateSubKey("command");
+						command = verb.CreateSubKey("command");
 					// %L makes Explorer pass the selected file's long path to the executable, whose
 					// path is quoted: the history program reads the file after the closing quote.
 					string cmdLine = "\"" + m_fileRevisionHistoryEx + "\" %L";
-					cmdOp.SetValue(null, cmdLine);
-					cmdOp.Close();
+					command.SetValue(null, cmdLine);
 					command.Close();
+					verb.Close();
 					shell.Close();
-					ext.Close();
+					typeKey.Close();
 					result = true;
 				}	
 			}
@@ -333,12 +333,12 @@ namespace TypeSelection
 			bool result = false;
 			RegistryKey	classesRoot = Registry.ClassesRoot;
 
-			RegistryKey ext = classesRoot.OpenSubKey(fType);
+			RegistryKey typeKey = classesRoot.OpenSubKey(fType);
 			try
 			{
-				if(ext != null)
+				if(typeKey != null)
 				{
-					RegistryKey shell = ext.OpenSubKey("shell", true);
+					RegistryKey shell = typeKey.OpenSubKey("shell", true);
 					if(shell != null)
 					{
 						// Throws if the verb key does not exist; the catch reports it and the
@@ -346,7 +346,7 @@ namespace TypeSelection
 						shell.DeleteSubKeyTree(GdsRevisionEntry);
 						shell.Close();
 					}
-					ext.Close();
+					typeKey.Close();
 					result = true;
 				}	
 			}
@@ -365,9 +365,9 @@ namespace TypeSelection
 		private void UpdateExtensions(FileTypeInfo fInfo)
 		{
 			ExtensionsList.Items.Clear();
-			string[] x = (string[])fInfo.Extensions.ToArray(typeof(string));
-			ExtensionsList.Items.AddRange(x);
-			NumFileExtensions.Text = x.Length.ToString() + " Extensions associated to " + fInfo.FileType;
+			string[] extensions = (string[])fInfo.Extensions.ToArray(typeof(string));
+			ExtensionsList.Items.AddRange(extensions);
+			NumFileExtensions.Text = extensions.Length.ToString() + " Extensions associated to " + fInfo.FileType;
 		}
 
 		private void FileTypeList_ItemCheck(object sender, System.Windows.Forms.ItemCheckEventArgs e)

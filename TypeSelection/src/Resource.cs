@@ -14,7 +14,7 @@ namespace TypeSelection
 		public Resource()
 		{
 		}
-		public static string GdsRevisionHistoryLink
+		public static string GdsRevisionHistoryKey
 		{
 			get { return RegRoot; }
 		}
@@ -48,12 +48,12 @@ namespace TypeSelection
 		{
 			string result       = resDefault;
 			// Opened for reading only; the default is used when the key or the value is missing.
-			RegistryKey me		= Registry.LocalMachine.OpenSubKey(RegRoot);
-			if(me != null)
+			RegistryKey regKey		= Registry.LocalMachine.OpenSubKey(RegRoot);
+			if(regKey != null)
 			{
 				// A non-string value at this name makes the cast throw.
-				string val      = (string)me.GetValue(resName); 
-				me.Close();
+				string val      = (string)regKey.GetValue(resName); 
+				regKey.Close();
 				if(val != null)
 					result      = val;
 			}
@@ -62,13 +62,13 @@ namespace TypeSelection
 
 		private static void SetString(string resName, string resValue)
 		{
-			RegistryKey me		= Registry.LocalMachine.OpenSubKey(RegRoot, true);
-			if(me == null)
-				me = Registry.LocalMachine.CreateSubKey(RegRoot);
-			if(me != null)
+			RegistryKey regKey		= Registry.LocalMachine.OpenSubKey(RegRoot, true);
+			if(regKey == null)
+				regKey = Registry.LocalMachine.CreateSubKey(RegRoot);
+			if(regKey != null)
 			{
-				me.SetValue(resName, resValue);
-				me.Close();
+				regKey.SetValue(resName, resValue);
+				regKey.Close();
 			}
 		}
 
