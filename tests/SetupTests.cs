@@ -33,7 +33,7 @@ public class SetupTests
 
 	static void SetApplicationDir(string dir)
 	{
-		TestRegistry.Write(Registry.LocalMachine, Resource.GdsRevisionHistoryKey, "ApplicationDir", dir);
+		TestRegistry.Write(Registry.LocalMachine, TestRegistry.Settings, "ApplicationDir", dir);
 	}
 
 	static bool CheckInstallation()
